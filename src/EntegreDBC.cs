@@ -47,8 +47,8 @@ namespace EntegreDBC
 
         public DataTable ExecuteWithReturn(string procedure, params SqlParameter[] parameters)
         {
-            using (var command = new SqlCommand(procedure, new SqlConnection(connectionString)) { CommandType = CommandType.StoredProcedure })
-            using (command.Connection)
+            using (var connection = new SqlConnection(connectionString))
+            using (var command = new SqlCommand(procedure, connection) { CommandType = CommandType.StoredProcedure })
             {
                 command.Parameters.AddRange(parameters);
                 var table = new DataTable();
