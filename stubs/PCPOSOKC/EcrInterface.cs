@@ -37,8 +37,11 @@ namespace PCPOSOKC
         {
             string line = tag.ToString();
             foreach (var member in typeof(Members).GetFields())
-                if (member.GetValue(request) != null)
-                    line += " " + member.Name + "=" + member.GetValue(request);
+            {
+                object value = member.GetValue(request);
+                if (value != null)
+                    line += " " + member.Name + "=" + value;
+            }
             Console.WriteLine(line);
         }
     }
