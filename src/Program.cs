@@ -78,6 +78,8 @@ namespace EntegreOlivettiEngine
             DataTable Sales = connection.ExecuteWithReturn("spGetInvoiceCash", new SqlParameter("@IslemNo", processId));
 
             List<PCPOSOKC.Members> lstStocks = new List<PCPOSOKC.Members>();
+            // A sale with no rows totals 0, so no earlier sale's total is kept.
+            TotalAmount = "0";
             foreach (DataRow sale in Sales.Rows)
             {
                 var Stock = new PCPOSOKC.Members
@@ -90,8 +92,7 @@ namespace EntegreOlivettiEngine
                     CollectionId = sale["CollectionId"].ToString(),
                     DepartmentId = sale["DepartmentId"].ToString()
                 };
-                // Every row overwrites this, so the last row's value is kept. With no rows it
-                // keeps whatever an earlier call left, which is null before the first call.
+                // Every row overwrites this, so the last row's value is kept.
                 TotalAmount = sale["TotalAmount"].ToString();
                 lstStocks.Add(Stock);
             }

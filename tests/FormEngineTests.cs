@@ -87,9 +87,11 @@ public class FormEngineTests
     }
 
     [Fact]
-    public void SaleWithNoRowsOpensAndClosesAnEmptyReceipt()
+    public void SaleWithNoRowsOpensAndClosesAnEmptyReceiptWithNoEarlierTotal()
     {
-        Assert.Equal(Login + "TID_FIS_BASLAT DocumentType=00\nTID_ODEME_TIPI PaymentType=01 AcquirerId=11\nTID_FIS_KAPAT\n", Sale("[SATIS]", "I=9999", "O=N"));
+        Sale("[SATIS]", "I=1001", "O=N");
+        register.GetStringBuilder().Clear();
+        Assert.Equal(Login + "TID_FIS_BASLAT DocumentType=00\nTID_ODEME_TIPI Amount=0 PaymentType=01 AcquirerId=11\nTID_FIS_KAPAT\n", Sale("[SATIS]", "I=9999", "O=N"));
     }
 
     [Fact]
